@@ -408,10 +408,9 @@ namespace Torderel.Cloud.Authentication
         /// </summary>
         public static Process StartBrowser(string url, bool useShellExecute)
         {
-            // useShellExecute is not consulted. On .NET Framework ProcessStartInfo defaults to
-            // shell execution, which is what allows the SystemBrowser case to pass a bare URL as
-            // the file name.
-            Process userPreferedBrowserProcess = Process.Start(new ProcessStartInfo(GetPathWithUrl(url), GetArgsWithUrl(url)));
+            // Shell execution is what allows the SystemBrowser case to pass a bare URL as the
+            // file name.
+            Process userPreferedBrowserProcess = Process.Start(new ProcessStartInfo(GetPathWithUrl(url), GetArgsWithUrl(url)) { UseShellExecute = useShellExecute });
             // Bringing the window to the front runs on a background task, so this returns while
             // the window may not have appeared yet. Process.Start can return null, and
             // SetProcessTopMost ignores it.
