@@ -35,9 +35,6 @@ namespace Torderel.Cloud.Authentication
             {
                 if (validForcedBrowserCommandLine.HasValue == false)
                 {
-                    // The quoted form ".exe\" " is accepted here but MyForcedBrowserType only
-                    // recognises the unquoted ".exe ", so a quoted command line counts as valid
-                    // yet resolves to None.
                     if (
                             (ForcedBrowserCommandLine.ToLowerInvariant().Contains(".exe ") && ForcedBrowserCommandLine.Contains("%1"))
                             || (ForcedBrowserCommandLine.ToLowerInvariant().Contains(".exe\" ") && ForcedBrowserCommandLine.Contains("%1"))
@@ -100,7 +97,7 @@ namespace Torderel.Cloud.Authentication
                     {
                         myForcedBrowserType = ForcedBrowserType.SystemBrowser;
                     }
-                    else if (ForcedBrowserCommandLine.ToLowerInvariant().Contains(".exe ") && ForcedBrowserCommandLine.Contains("%1"))
+                    else if ((ForcedBrowserCommandLine.ToLowerInvariant().Contains(".exe ") || ForcedBrowserCommandLine.ToLowerInvariant().Contains(".exe\" ")) && ForcedBrowserCommandLine.Contains("%1"))
                     {
                         myForcedBrowserType = ForcedBrowserType.CustomBrowser;
                     }
@@ -260,13 +257,16 @@ namespace Torderel.Cloud.Authentication
                             break;
                         case ForcedBrowserType.CustomBrowser:
                             // Adding 4 keeps ".exe" and drops the following space. Example:
-                            // "C:\b\x.exe --a %1" gives "C:\b\x.exe".
+                            // "C:\b\x.exe --a %1" gives "C:\b\x.exe". Without ".exe " the quoted form
+                            // "\"C:\b c\x.exe\" --a %1" gives "C:\b c\x.exe", its quotes trimmed.
                             int indexOfExe = ForcedBrowserCommandLine.IndexOf(".exe ", StringComparison.InvariantCultureIgnoreCase) + 4;
-                            path = ForcedBrowserCommandLine.Substring(0, indexOfExe);
+                            if (indexOfExe == 3)
+                                indexOfExe = ForcedBrowserCommandLine.IndexOf(".exe\" ", StringComparison.InvariantCultureIgnoreCase) + 5;
+                            path = ForcedBrowserCommandLine.Substring(0, indexOfExe).Trim('"');
                             break;
                         // A CustomBrowser needs no further check here, because MyForcedBrowserType
-                        // already guaranteed that ".exe " is present, so the IndexOf above cannot
-                        // return -1.
+                        // already guaranteed that ".exe " or ".exe\" " is present, so neither
+                        // IndexOf above returns -1 when it is used.
                         case ForcedBrowserType.None:
                             path = DefaultBrowserCommandLine;
                             break;
@@ -471,7 +471,9 @@ namespace Torderel.Cloud.Authentication
                     return url;
                 case ForcedBrowserType.CustomBrowser:
                     indexOfExe = ForcedBrowserCommandLine.IndexOf(".exe ", StringComparison.InvariantCultureIgnoreCase) + 4;
-                    return ForcedBrowserCommandLine.Substring(0, indexOfExe);
+                    if (indexOfExe == 3)
+                        indexOfExe = ForcedBrowserCommandLine.IndexOf(".exe\" ", StringComparison.InvariantCultureIgnoreCase) + 5;
+                    return ForcedBrowserCommandLine.Substring(0, indexOfExe).Trim('"');
                 default:
                     if (MyDefaultBrowserType == DefaultBrowserType.NotSupportedDefaultBrowserSoUseMSEdge)
                     {
@@ -502,6 +504,11 @@ namespace Torderel.Cloud.Authentication
         private static string GetArgsWithUrl(string url)
         {
             int indexOfExe;
+            // The shell opens the bare URL with its registered handler, so it takes no arguments.
+            if (ForcedBrowserType.SystemBrowser == MyForcedBrowserType)
+            {
+                return string.Empty;
+            }
             if (ForcedBrowserType.CustomBrowser == MyForcedBrowserType)
             {
                 indexOfExe = ForcedBrowserCommandLine.IndexOf(".exe ", StringComparison.InvariantCultureIgnoreCase);

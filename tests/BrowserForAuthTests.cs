@@ -40,6 +40,12 @@ namespace Torderel.Cloud.Authentication.Tests
             Assert.Contains("chrome.exe --new-window " + Url, lines);
 
             Assert.Contains("BrowserOpensNewWindow: False", Run(Example, (Forced, "BrowserCommandLine", Chrome + " %1")));
+
+            // A quoted exe, the form for a path with spaces, starts that exe without its quotes.
+            lines = Run(Example, (Forced, "BrowserCommandLine", "\"" + Chrome + "\" --new-window %1"));
+            Assert.Contains("MyForcedBrowserType: CustomBrowser (valid: True)", lines);
+            Assert.Contains("Path: " + Chrome, lines);
+            Assert.Contains("chrome.exe --new-window " + Url, lines);
         }
 
         [Fact]
