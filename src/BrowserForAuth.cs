@@ -15,7 +15,7 @@ namespace Torderel.Cloud.Authentication
         private static string defaultBrowserCommandLine = null;
         private static string path = null;
         private static string regKeyName = @"HKEY_CURRENT_USER\Software\DATEVeG\Components\B0001509";
-        private static string regMoitorBrowserValueName = "MonitorBrowser";
+        private static string regMonitorBrowserValueName = "MonitorBrowser";
         private static ForcedBrowserType myForcedBrowserType;
         private static DefaultBrowserType myDefaultBrowserType;
         private static bool forcedBrowserTypeInitialized = false;
@@ -374,7 +374,7 @@ namespace Torderel.Cloud.Authentication
                     {
                         // Monitoring is turned off only when the value contains "false" in any
                         // case. A missing, unreadable or any other value keeps it on.
-                        object result = Registry.GetValue(regKeyName, regMoitorBrowserValueName, string.Empty);
+                        object result = Registry.GetValue(regKeyName, regMonitorBrowserValueName, string.Empty);
                         string valueFromRegistry = result == null ? string.Empty : result.ToString();
                         if (valueFromRegistry.ToLower().Contains("false"))
                         {

@@ -13,10 +13,10 @@ namespace Torderel.Cloud.Authentication
         {
             try
             {
-                IntPtr firefoxHandle = process.MainWindowHandle;
+                IntPtr windowHandle = process.MainWindowHandle;
 
                 // this is needed, because the new process started is a kind of wrapper process which starts the main process (=> mainwindowhandle might not be set immediatly)
-                for (int i = 0; (firefoxHandle == IntPtr.Zero) && (i < 30); firefoxHandle = process.MainWindowHandle, i++)
+                for (int i = 0; (windowHandle == IntPtr.Zero) && (i < 30); windowHandle = process.MainWindowHandle, i++)
                 {
                     System.Threading.Thread.Sleep(100);
                     // Stops early if the launcher process has handed off to another instance and
@@ -24,9 +24,9 @@ namespace Torderel.Cloud.Authentication
                     if (process.HasExited)
                         return;
                 }
-                if (firefoxHandle != IntPtr.Zero)
+                if (windowHandle != IntPtr.Zero)
                 {
-                    SetForegroundWindow(firefoxHandle);
+                    SetForegroundWindow(windowHandle);
                 }
             }
             catch (InvalidOperationException)
