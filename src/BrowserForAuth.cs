@@ -155,8 +155,7 @@ namespace Torderel.Cloud.Authentication
         /// </summary>
         public static bool BrowserOpensNewWindow()
         {
-            ForcedBrowserType forcedBrowserType = MyForcedBrowserType;
-            switch (forcedBrowserType)
+            switch (MyForcedBrowserType)
             {
                 case ForcedBrowserType.SystemBrowser:
                     return false;
@@ -184,8 +183,7 @@ namespace Torderel.Cloud.Authentication
                         return false;
                     }
                 default:
-                    var defaultBrowserType = MyDefaultBrowserType;
-                    switch (defaultBrowserType)
+                    switch (MyDefaultBrowserType)
                     {
                         case DefaultBrowserType.Chrome:
                         case DefaultBrowserType.EdgeChromium:
