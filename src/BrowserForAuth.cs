@@ -468,10 +468,7 @@ namespace Torderel.Cloud.Authentication
                 case ForcedBrowserType.SystemBrowser:
                     return url;
                 case ForcedBrowserType.CustomBrowser:
-                    indexOfExe = ForcedBrowserCommandLine.IndexOf(".exe ", StringComparison.InvariantCultureIgnoreCase) + 4;
-                    if (indexOfExe == 3)
-                        indexOfExe = ForcedBrowserCommandLine.IndexOf(".exe\" ", StringComparison.InvariantCultureIgnoreCase) + 5;
-                    return ForcedBrowserCommandLine.Substring(0, indexOfExe).Trim('"');
+                    return Path;
                 default:
                     if (MyDefaultBrowserType == DefaultBrowserType.NotSupportedDefaultBrowserSoUseMSEdge)
                     {
